@@ -1,0 +1,7 @@
+namespace Sollato.MultiPlatform.Models.DTOs
+{
+    public class LatestPlaylistIdDto
+    {
+        public string PlaylistId { get; set; }
+    }
+}
