@@ -8,7 +8,7 @@ namespace Sollato.MultiPlatform.Models.DTOs
     /// Wire form of the playlist. It adds external-play flags and replacement indices, and here
     /// UseWrapper is a stored flag rather than a computed one.
     /// </summary>
-    public class PlaylistDto
+    public partial class PlaylistDto
     {
         public int Version { get; set; }
         public string Id { get; set; }

@@ -6,7 +6,7 @@ namespace Sollato.MultiPlatform.Models.PlayerEntities
         /// If values are sent as numbers, their order fixes their meaning, so add new values at the
         /// end.
         /// </summary>
-        RestartPlayer, RestartPlaylist, RestartFactory, UpdatePlayer, DeleteAllFiles, UpdateConfig, ResetPlayer
+        RESTART_PLAYER, RESTART_PLAYLIST, RESTART_FACTORY, UPDATE_PLAYER, DELETE_ALL_FILES, RESET_PLAYER, UPDATE_CONFIG, Screenshot
     }
 
     public enum FillerType
@@ -27,7 +27,8 @@ namespace Sollato.MultiPlatform.Models.PlayerEntities
         /// </summary>
         Image,
         Video,
-        Html5,
-        URL
+        Html,
+        URL,
+        VAST
     }
 }

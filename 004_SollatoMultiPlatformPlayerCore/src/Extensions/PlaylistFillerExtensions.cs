@@ -32,7 +32,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
 
             // The creative may be missing from the map, leaving it null in the returned filler.
             playlist.MediaFiles.TryGetValue(nextExternalPlayWithinTolerance.CreativeId, out var creative);
-            return new FillerCreative((nextExternalPlayWithinTolerance, creative), FillerType.ExternalFill);
+            return new FillerCreative((nextExternalPlayWithinTolerance, creative), FillerType.ExternalCampaign);
         }
 
         public static FillerCreative PopulateInfoCreative(this CachedPlaylist playlist, long startTicks, long durationSeconds)
@@ -74,7 +74,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
                 CreativeId =randomCreative?.CreativeId,
                 Creative = new PlaylistDto.PlaylistCreative()
                 {
-                    Type = randomCreative?.Creative?.Type ?? CreativeType.IMAGE.ToString()
+                    Type = randomCreative?.Creative?.Type ?? CreativeType.Image.ToString()
                 },
                 FilePath = randomCreative?.FilePath ?? "images/ralrerix_portrait.jpg"
             };

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;
 using Sollato.MultiPlatform.PlayerCore.Utils;
@@ -128,7 +129,7 @@ namespace Sollato.MultiPlatform.PlayerCore.HttpServices
                     });
 
                     // Downloads into memory, so the whole file must fit in RAM.
-                    await blob.DownloadToStreamAsync(ms, null, _blobRequestOptions, null, progress);
+                    await blob.DownloadToStreamAsync(ms, null, _blobRequestOptions, null, progress, CancellationToken.None);
                     return ms.ToArray();
                 }
             }

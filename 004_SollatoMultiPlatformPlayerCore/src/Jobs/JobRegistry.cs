@@ -50,6 +50,12 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
                 .NonReentrant()
                 .ToRunOnceAt(1, 5);
 
+            // Retries the downloads of failed media files.
+            Schedule(new CreativesStatusJob(mediaFilesEventManager, playerStateStore, loggerCreativesStatusJob))
+                .NonReentrant()
+                .ToRunEvery(10)
+                .Minutes();
+
             var popRecurringJobEnabled = appSettingsManager.GetSettings("popRecurringJobEnabled");
             // A missing or unparsable value leaves the flag false, so POP processing is off by
             // default.

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Net;
 using FluentScheduler;
 using Sollato.MultiPlatform.Models.DTOs;
-using Sollato.MultiPlatform.Models.Enums;
 using Sollato.MultiPlatform.Models.SollaToApiRequests.Playlist;
 using Sollato.MultiPlatform.Models.PlayerEntities;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;

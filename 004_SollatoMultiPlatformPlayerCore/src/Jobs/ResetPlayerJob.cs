@@ -25,7 +25,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
             _logger.LogInformation($"Executing player reset job. Now is {DateTime.UtcNow} UTC.");
             // FluentScheduler calls Execute synchronously, so blocking keeps the job running until
             // the reset command is handled; an exception from the command surfaces here unwrapped.
-            _commandManager.HandleCommand(PlayerCommandType.ResetPlayer).GetAwaiter().GetResult();
+            _commandManager.HandleCommand(PlayerCommandType.RESET_PLAYER).GetAwaiter().GetResult();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using FluentScheduler;
 using Sollato.MultiPlatform.Models.PlayerEntities;
-using Sollato.MultiPlatform.PlayerCore.Exceptions;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;
 using Microsoft.Extensions.Logging;
 
@@ -56,7 +55,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                     // No version is carried by the command, so an empty string is passed.
                     await UpdatePlayer("");
                     break;
-                case PlayerCommandType.DELETE_FILES:
+                case PlayerCommandType.DELETE_ALL_FILES:
                     DeleteAllFiles();
                     break;
                 case PlayerCommandType.RESET_PLAYER:

@@ -1,4 +1,4 @@
-using Sollato.MultiPlatform.Models.DTOs.PlaylistDto;
+using static Sollato.MultiPlatform.Models.DTOs.PlaylistDto;
 using Sollato.MultiPlatform.Models.PlayerEntities;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;
 using Microsoft.Extensions.Logging;

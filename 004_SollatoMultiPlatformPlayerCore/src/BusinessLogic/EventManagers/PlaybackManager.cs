@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using FluentScheduler;
 using Sollato.MultiPlatform.Models.DTOs;
-using Sollato.MultiPlatform.Models.DTOs.PlaylistDto;
+using static Sollato.MultiPlatform.Models.DTOs.PlaylistDto;
 using Sollato.MultiPlatform.Models.PlayerEntities;
 using Sollato.MultiPlatform.PlayerCore.Extensions;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;
