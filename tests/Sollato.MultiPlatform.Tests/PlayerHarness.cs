@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -31,12 +32,19 @@ namespace Sollato.MultiPlatform.Tests
     /// </summary>
     public class PlayerHarness
     {
-        static PlayerHarness()
+        /// <summary>
+        /// The player's files go to a temporary home; a restart only reaches the test double.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void Initialize()
         {
             var home = Path.Combine(Path.GetTempPath(), "player-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
             Environment.SetEnvironmentVariable("HOME", home);
+            Xamarin.Forms.DependencyService.RegisterSingleton<IPlayerCommandService>(PlayerRestarts);
         }
+
+        public static RecordingPlayerCommandService PlayerRestarts { get; } = new RecordingPlayerCommandService();
 
         public PlayerHarness(params (string Key, string Value)[] settings)
         {
@@ -114,6 +122,7 @@ namespace Sollato.MultiPlatform.Tests
             context.IsPlayerRegistered = true;
             context.InventoryContext = null;
             context.PlayerSettings = null;
+            context.IsInitialized = false;
             var info = PlayerInfo.Instance;
             info.DeviceId = null;
             info.InventoryId = null;
@@ -177,6 +186,19 @@ namespace Sollato.MultiPlatform.Tests
         }
 
         public static DateTime WholeSecond(DateTime time) => new DateTime(time.Ticks - time.Ticks % TimeSpan.TicksPerSecond);
+    }
+
+    /// <summary>
+    /// Counts the restarts asked for; the real service ends the process.
+    /// </summary>
+    public class RecordingPlayerCommandService : IPlayerCommandService
+    {
+        public int Count { get; private set; }
+
+        public void ExecutePlayerRestart()
+        {
+            Count++;
+        }
     }
 
     /// <summary>
