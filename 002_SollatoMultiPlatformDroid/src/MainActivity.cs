@@ -8,7 +8,6 @@ using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
-using Java.Util.Concurrent.Atomic;
 using Sollato.MultiPlatform.Droid.Logger;
 using Sollato.MultiPlatform.Droid.Receivers;
 using Sollato.MultiPlatform.Models.Requests;
