@@ -64,7 +64,6 @@ namespace Android.Runtime
         }
 
         public Exception Exception { get; }
-        public bool Handled { get; set; }
     }
 
     /// <summary>
@@ -142,7 +141,7 @@ namespace Android.Content.PM
     /// </summary>
     public class PackageManager : Java.Lang.Object
     {
-        public Intent GetLaunchIntentForPackage(string packageName) => new Intent(Intent.ActionMain) { Package = packageName };
+        public Intent GetLaunchIntentForPackage(string packageName) => new Intent(Intent.ActionMain);
     }
 }
 
@@ -237,7 +236,6 @@ namespace Android.Content
         }
 
         public string Action { get; }
-        public string Package { get; set; }
         public Dictionary<string, object> Extras { get; } = new Dictionary<string, object>();
 
         public Intent PutExtra(string name, Java.Lang.Object value)
@@ -420,14 +418,7 @@ namespace Android.App
     /// </summary>
     public class PendingIntent : Java.Lang.Object
     {
-        private PendingIntent(Intent intent)
-        {
-            Intent = intent;
-        }
-
-        public Intent Intent { get; }
-
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
     }
 
     /// <summary>

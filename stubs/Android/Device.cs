@@ -191,11 +191,6 @@ namespace Android.Device
         private static string _shown = string.Empty;
         private static int _renderPosted;
 
-        /// <summary>
-        /// What the screen shows now, as it was last printed.
-        /// </summary>
-        public static string Shown => _shown;
-
         internal static void Show(Page page)
         {
             _page = page;

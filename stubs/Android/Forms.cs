@@ -129,15 +129,12 @@ namespace Xamarin.Forms.Platform.Android
 namespace Xamarin.Essentials
 {
     /// <summary>
-    /// The Android side of Xamarin.Essentials: it keeps the activity and grants what is asked.
+    /// The Android side of Xamarin.Essentials; the player uses none of its device features.
     /// </summary>
     public static class Platform
     {
-        public static Activity CurrentActivity { get; private set; }
-
         public static void Init(Activity activity, Bundle bundle)
         {
-            CurrentActivity = activity;
         }
 
         public static void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
