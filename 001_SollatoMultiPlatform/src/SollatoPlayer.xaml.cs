@@ -141,7 +141,7 @@ namespace Sollato.MultiPlatform
             }
             catch (Exception exception)
             {
-                _logger.LogInformation("[Fatal]. Error inside OnAppearing", exception);
+                _logger.LogInformation(exception, "[Fatal]. Error inside OnAppearing");
             }
         }
 
@@ -203,8 +203,8 @@ namespace Sollato.MultiPlatform
                 {
                     // If the creative file is not on disk, the preload is skipped and the view
                     // keeps its old content. The swap timer still runs and shows that view when
-                    // the slot starts.
-                    if (!_localFileSystem.CheckIfFileExists(playerDto.Advertisement.Url))
+                    // the slot starts. Once playback has stopped, nothing is loaded.
+                    if (!_playbackManager.ContinuePlayback() || !_localFileSystem.CheckIfFileExists(playerDto.Advertisement.Url))
                     {
                         return false;
                     }
@@ -253,6 +253,12 @@ namespace Sollato.MultiPlatform
 
             Device.StartTimer(TimeSpan.FromMilliseconds(executeInMilliseconds), () =>
             {
+                // Once playback has stopped, the creative scheduled before the stop is not shown.
+                if (!_playbackManager.ContinuePlayback())
+                {
+                    return false;
+                }
+
                 if (playerDto.Advertisement.GetCreativeType() == CreativeType.Html)
                 {
                     // Force Pause over the media player, we will play HTML in memory
@@ -262,7 +268,7 @@ namespace Sollato.MultiPlatform
                     }
                     catch (Exception e)
                     {
-                        _logger.LogInformation("[Fatal]. Error inside PausePlayer()", e);
+                        _logger.LogInformation(e, "[Fatal]. Error inside PausePlayer()");
                     }
 
                     // The video view is shrunk to zero size rather than hidden, so the web view
@@ -302,7 +308,7 @@ namespace Sollato.MultiPlatform
                     }
                     catch (Exception e)
                     {
-                        _logger.LogInformation("[Fatal]. Error inside PlayNextCreative.ChangeCreative()", e);
+                        _logger.LogInformation(e, "[Fatal]. Error inside PlayNextCreative.ChangeCreative()");
                     }
 
                     // The size is reset only when it differs, which avoids an extra layout pass on
@@ -316,10 +322,11 @@ namespace Sollato.MultiPlatform
                 }
 
                 // Execute task after duration
-                int playNextCreativeInMilliseconds = (int)playerDto.Advertisement.Length * 1000;
-                // A faulted run is reported with the player identity and then retried in 100 ms.
-                // Without the retry the chain stops and playback freezes.
-                Task.Run(() => PlayNextCreative(playNextCreativeInMilliseconds)).ContinueWith((task) =>
+                int playNextCreativeInMilliseconds = (int)(playerDto.Advertisement.Length * 1000);
+                // A faulted run is reported with the player identity and then retried in 100 ms,
+                // and so is a faulted retry. Without the retry the chain stops and playback freezes.
+                Action<Task> onPlayNextCreativeDone = null;
+                onPlayNextCreativeDone = (task) =>
                 {
                     if (task.IsFaulted)
                     {
@@ -331,9 +338,10 @@ namespace Sollato.MultiPlatform
                         Crashes.TrackError(task.Exception, customData);
 
                         // Schedule to play next creative after 100ms. Otherwise app crashes.
-                        Task.Run(() => PlayNextCreative(100));
+                        Task.Run(() => PlayNextCreative(100)).ContinueWith(onPlayNextCreativeDone);
                     }
-                });
+                };
+                Task.Run(() => PlayNextCreative(playNextCreativeInMilliseconds)).ContinueWith(onPlayNextCreativeDone);
 
                 if (_popEnabled)
                 {
@@ -359,7 +367,7 @@ namespace Sollato.MultiPlatform
             }
             catch (Exception exception)
             {
-                _logger.LogInformation("[Fatal]. Error inside OnPlaybackStartEvent.IsPlayerPlayingContent()", exception);
+                _logger.LogInformation(exception, "[Fatal]. Error inside OnPlaybackStartEvent.IsPlayerPlayingContent()");
                 isContentPlaying = false;
             }
             // Non-empty Html on either source counts as an HTML creative on screen. This relies on
@@ -389,11 +397,19 @@ namespace Sollato.MultiPlatform
                 $"isFallback: {playerDto.Advertisement.IsFallback} .");
             if (playerDto.Advertisement.GetCreativeType() == CreativeType.Html)
             {
-                // The first HTML creative always goes into view 1, and the counter is then raised
-                // to 1. That keeps the odd and even alternation in PlayNextCreative in step, so
-                // the next HTML loads into view 2.
+                // The first HTML creative always goes into view 1, and the counter is raised to 1
+                // before PlayNextCreative runs. That keeps the odd and even alternation in
+                // PlayNextCreative in step, so the next HTML loads into view 2.
+                htmlCounter++;
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    // If the creative file is not on disk, view 1 is left as it is, as the preload
+                    // in PlayNextCreative does.
+                    if (!_localFileSystem.CheckIfFileExists(playerDto.Advertisement.Url))
+                    {
+                        return;
+                    }
+
                     using (StreamReader sr = new StreamReader(playerDto.Advertisement.Url))
                     {
                         string htmlContent = sr.ReadToEnd();
@@ -404,15 +420,18 @@ namespace Sollato.MultiPlatform
                         _webView1.IsVisible = true;
                     }
 
-                    htmlCounter++;
-
                     if (playerDto.Advertisement.IsProgrammatic)
                     {
                         Dictionary<string, object> programmaticConfiguration = playerDto.GetProgrammaticConfiguration();
-                        PostPlayerConfigurationEventToHtml(_webView1, programmaticConfiguration, playerDto.Advertisement.CreativeId);
-                        // Here the page loads without a preload window, so the PLAY message
-                        // follows the configuration after only 200 ms.
-                        Device.StartTimer(TimeSpan.FromMilliseconds(200), () =>
+                        // As in the preload, the configuration is sent 500 ms after the load, once
+                        // the page can take it. Here the page loads without a preload window, so
+                        // the PLAY message follows the configuration after only 200 ms.
+                        Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
+                        {
+                            PostPlayerConfigurationEventToHtml(_webView1, programmaticConfiguration, playerDto.Advertisement.CreativeId);
+                            return false;
+                        });
+                        Device.StartTimer(TimeSpan.FromMilliseconds(700), () =>
                         {
                             PostPlayEventToHtml(_webView1);
                             return false;
@@ -431,7 +450,7 @@ namespace Sollato.MultiPlatform
                 }
                 catch (Exception exception)
                 {
-                    _logger.LogInformation("[Fatal]. Error inside OnPlaybackStartEvent.StartPlayback()", exception);
+                    _logger.LogInformation(exception, "[Fatal]. Error inside OnPlaybackStartEvent.StartPlayback()");
                 }
             }
 
@@ -440,7 +459,7 @@ namespace Sollato.MultiPlatform
                 AddPopRecordInMemory(playerDto.Advertisement);
             }
 
-            int playNextCreativeInMilliseconds = (int)playerDto.Advertisement.Length * 1000;
+            int playNextCreativeInMilliseconds = (int)(playerDto.Advertisement.Length * 1000);
             // Scheduling the next creative after this one's length starts the self-scheduling
             // chain in PlayNextCreative.
             PlayNextCreative(playNextCreativeInMilliseconds);
@@ -454,11 +473,20 @@ namespace Sollato.MultiPlatform
             }
             catch (Exception exception)
             {
-                _logger.LogInformation("[Fatal]. Error inside OnPlaybackStopEvent.StopPlayback()", exception);
+                _logger.LogInformation(exception, "[Fatal]. Error inside OnPlaybackStopEvent.StopPlayback()");
             }
 
             Device.BeginInvokeOnMainThread(() =>
             {
+                // The web views are emptied as when a video follows HTML, so a later start event
+                // does not take the stopped HTML for a creative on screen.
+                _webView1.IsVisible = false;
+                _htmlWebViewSource1.Html = null;
+                _webView1.Source = _htmlWebViewSource1;
+                _webView2.IsVisible = false;
+                _htmlWebViewSource2.Html = null;
+                _webView2.Source = _htmlWebViewSource2;
+                htmlCounter = 0;
                 _creativePlayer.IsVisible = false;
                 _splashScreenImage.Source = ImageSource.FromFile(_appStaticFallbackImage);
                 _splashScreenLayout.IsVisible = true;
@@ -470,13 +498,14 @@ namespace Sollato.MultiPlatform
             // We store POP in memory because it's faster than Persistence and it's less likely to loose records.
             // If POP is not able to send it to server, then POP will be lost.
 
+            var utcNow = DateTime.UtcNow;
             var startedOnUtc = new DateTime(
-                DateTime.UtcNow.Year,
-                DateTime.UtcNow.Month,
-                DateTime.UtcNow.Day,
-                DateTime.UtcNow.Hour,
-                DateTime.UtcNow.Minute,
-                DateTime.UtcNow.Second);
+                utcNow.Year,
+                utcNow.Month,
+                utcNow.Day,
+                utcNow.Hour,
+                utcNow.Minute,
+                utcNow.Second);
             // The record is added only near the end of the play, 100 ms before its length runs
             // out. For example, a 10 s ad is recorded at 9900 ms. A length under 0.1 s gives a
             // non-positive interval.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.App.Admin;
 using Android.Content;
 using Android.Device;
@@ -87,6 +88,72 @@ namespace Sollato.MultiPlatform.Tests
 
                 store.RaiseProcessPopEvent();
                 Until(() => File.ReadAllText(player.FileSystem.PopChunkFile, Encoding.Unicode).Contains("\"img\""));
+            }
+            finally
+            {
+                Stop(store);
+            }
+        }
+
+        [Fact]
+        public void Playback_StartingOnHtml_TheNextHtmlGoesToView2_AfterAStopItStartsAgainEvenOnAMissingHtmlFile()
+        {
+            var player = new PlayerHarness();
+            var (activity, page, store) = Launch();
+            try
+            {
+                var first = Creative("html-a", "HTML", "html-a.zip");
+                var second = Creative("html-b", "HTML", "html-b.zip");
+                Extract(player, first, "<p>first</p>");
+                Extract(player, second, "<p>second</p>");
+                // The main thread is busy as playback starts.
+                Until(() => player.StateStore.GetPlayerContext().IsInitialized);
+                MainThread.Post(() => Thread.Sleep(1000));
+                Play(player, store, Timed(Playlist("pl-html", DateTime.Now, first, first, second, first, second), 10, 5, 5, 5, 5));
+
+                Until(() => Shows(page, "htmlRender1", "first"));
+                Until(() => Shows(page, "htmlRender2", "second") && !page.FindByName<WebView>("htmlRender1").IsVisible);
+
+                // Stopped while HTML shows and the next one is scheduled, then past its time.
+                Thread.Sleep(1000);
+                store.SetIsPlayerRegistered(false);
+                Thread.Sleep(6000);
+                Assert.True(page.FindByName<StackLayout>("splashDiv").IsVisible);
+                Assert.False(page.FindByName<WebView>("htmlRender1").IsVisible || page.FindByName<WebView>("htmlRender2").IsVisible);
+
+                // Started again on an HTML creative whose archive is not extracted yet.
+                var image = Creative("img", "IMAGE", "img.png");
+                var missing = Creative("html-c", "HTML", "html-c.zip");
+                File.WriteAllBytes(player.MediaPath("img.png"), Encoding.ASCII.GetBytes("image"));
+                File.WriteAllBytes(player.MediaPath("html-c.zip"), HtmlZip("<p>third</p>"));
+                var restarts = PlayerRestarts.Count;
+                store.SetIsPlayerRegistered(true);
+                Play(player, store, Timed(Playlist("pl-missing", DateTime.Now, image, missing, image), 10, 3, 10));
+
+                Until(() => Playing(page)?.EndsWith("img.png") == true && !page.FindByName<StackLayout>("splashDiv").IsVisible);
+                Assert.Equal(restarts, PlayerRestarts.Count);
+            }
+            finally
+            {
+                Stop(store);
+            }
+        }
+
+        [Fact]
+        public void Playback_GoesOnWhenFetchingTheNextCreativeFailsTwice()
+        {
+            var player = new PlayerHarness();
+            var (activity, appPage, store) = Launch();
+            try
+            {
+                var playback = new FailingPlaybackManager(player.FileSystem.GetStaticFallbackImageFilePath());
+                SollatoPlayer page = null;
+                MainThread.Invoke(() => page = new SollatoPlayer(playback, player.StateStore, player.Settings, player.PopManager, player.FileSystem,
+                    Log<SollatoPlayer>(), false, player.FileSystem.GetStaticFallbackImageFilePath(), false));
+
+                page.PlayNextCreative(0);
+
+                Until(() => playback.Calls == 4);
             }
             finally
             {
@@ -224,6 +291,37 @@ namespace Sollato.MultiPlatform.Tests
         {
             Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(seconds)), "timed out");
         }
+    }
+
+    /// <summary>
+    /// Gives a half-second fallback ad, except on its second and third calls, which throw; playback
+    /// goes on until the fourth call.
+    /// </summary>
+    public class FailingPlaybackManager : IPlaybackManager
+    {
+        private readonly string _fallbackImage;
+
+        public FailingPlaybackManager(string fallbackImage)
+        {
+            _fallbackImage = fallbackImage;
+        }
+
+        public int Calls { get; private set; }
+
+        public Task<PlayerDto> GetCurrentAdvertisementsForPlayout(DateTime currentDateTime, bool updateSettings = true)
+        {
+            if (++Calls == 2 || Calls == 3)
+            {
+                throw new InvalidOperationException("no next creative");
+            }
+            var ad = AdDto.SystemFallback(_fallbackImage);
+            ad.Length = 0.5;
+            return Task.FromResult(new PlayerDto { Advertisement = ad });
+        }
+
+        public bool ContinuePlayback() => Calls < 4;
+
+        public Task InitializeConnection(string apiKey) => Task.CompletedTask;
     }
 
     internal static class PageExtensions

@@ -181,14 +181,16 @@ namespace Sollato.MultiPlatform.Services
             {
                 StringBuilder sb = new StringBuilder();
 
-                // Buffer is 4096 bytes, an even size, so each full chunk splits on UTF-16
-                // code-unit boundaries; a short odd-length read could still cut a char.
+                // The decoder keeps a character, or a surrogate pair, that a chunk cuts in two
+                // until the next chunk completes it.
                 byte[] buffer = new byte[0x1000];
+                Decoder decoder = Encoding.Unicode.GetDecoder();
+                char[] chars = new char[Encoding.Unicode.GetMaxCharCount(buffer.Length)];
                 int numRead;
                 while ((numRead = await sourceStream.ReadAsync(buffer, 0, buffer.Length)) != 0)
                 {
-                    String text = Encoding.Unicode.GetString(buffer, 0, numRead);
-                    sb.Append(text);
+                    int numChars = decoder.GetChars(buffer, 0, numRead, chars, 0);
+                    sb.Append(chars, 0, numChars);
                 }
 
                 return sb.ToString();

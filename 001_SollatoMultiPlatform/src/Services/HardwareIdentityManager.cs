@@ -69,13 +69,13 @@ namespace Sollato.MultiPlatform.Services
         {
             // Ordering by the enum value before filtering makes the choice between Ethernet and
             // Wireless80211 depend on their enum order, not on enumeration order. If neither
-            // exists, FirstOrDefault yields null and the next call throws.
-            var addressBytes = NetworkInterface.GetAllNetworkInterfaces()
+            // exists, the address is empty, as for an interface without one.
+            var addressBytes = (NetworkInterface.GetAllNetworkInterfaces()
                 .OrderBy(intf => intf.NetworkInterfaceType)
                 .Where(intf => intf.NetworkInterfaceType == NetworkInterfaceType.Wireless80211
                     || intf.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
                 .FirstOrDefault()
-                .GetPhysicalAddress()
+                ?.GetPhysicalAddress() ?? PhysicalAddress.None)
                 .GetAddressBytes();
 
             // Six bytes give "AA:BB:CC:DD:EE:FF" in uppercase, a different format from
