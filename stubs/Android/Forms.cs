@@ -2,6 +2,7 @@
 // here): Forms.Init puts this device's platform services in place, and the activity shows the
 // application's page on the device's screen.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Reflection;
@@ -43,22 +44,40 @@ namespace Xamarin.Forms
     /// </summary>
     public class DevicePlatformServices : IPlatformServices
     {
+        private static readonly HashSet<Timer> _timers = new HashSet<Timer>();
+
         public bool IsInvokeRequired => MainThread.IsInvokeRequired;
         public string RuntimePlatform => Device.Android;
         public OSAppTheme RequestedTheme => OSAppTheme.Dark;
 
         public void BeginInvokeOnMainThread(Action action) => MainThread.Post(action);
 
+        /// <summary>
+        /// Runs the callback on the main thread after the interval, and again after each run that
+        /// returns true. The timers are kept here while they run, so the collector takes none.
+        /// </summary>
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
+            var due = interval < TimeSpan.Zero ? TimeSpan.Zero : interval;
             Timer timer = null;
             timer = new Timer(_ => MainThread.Post(() =>
             {
-                if (!callback())
+                if (callback())
                 {
-                    timer.Dispose();
+                    timer.Change(due, Timeout.InfiniteTimeSpan);
+                    return;
                 }
-            }), null, interval < TimeSpan.Zero ? TimeSpan.Zero : interval, interval <= TimeSpan.Zero ? TimeSpan.FromMilliseconds(1) : interval);
+                lock (_timers)
+                {
+                    _timers.Remove(timer);
+                }
+                timer.Dispose();
+            }), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            lock (_timers)
+            {
+                _timers.Add(timer);
+            }
+            timer.Change(due, Timeout.InfiniteTimeSpan);
         }
 
         public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
