@@ -231,6 +231,31 @@ namespace Sollato.MultiPlatform.Tests
         }
 
         [Fact]
+        public void Playlist_SliceContent_KeepsOnlyThePlaysThatStartAndEndInsideTheWindow()
+        {
+            var at = new DateTime(2026, 1, 1, 10, 0, 0);
+            DateTime[] Slice(int fromSeconds, int toSeconds)
+            {
+                var playlist = new Models.Requests.Playlist
+                {
+                    ItemPropertyIndexedCreativeId = new[] { 0, 1, 2 },
+                    ItemPropertyIndexedCampaignId = new int[3],
+                    ItemPropertyIndexedGoalId = new int[3],
+                    ItemPropertyPlayLength = new[] { 60d, 60d, 60d },
+                    ItemPropertyPlayTime = new[] { at, at.AddMinutes(1), at.AddMinutes(2) }
+                };
+                playlist.SliceContent(at.AddSeconds(fromSeconds), at.AddSeconds(toSeconds));
+                return playlist.ItemPropertyPlayTime;
+            }
+
+            Assert.Equal(new[] { at.AddMinutes(1) }, Slice(30, 120));
+            // Shorter than a play; between two plays; after the last start.
+            Assert.Empty(Slice(30, 45));
+            Assert.Empty(Slice(90, 105));
+            Assert.Empty(Slice(150, 165));
+        }
+
+        [Fact]
         public async Task Settings_DefaultsAreWrittenWhenMissingAndSavedOnesReturned()
         {
             var player = new PlayerHarness();

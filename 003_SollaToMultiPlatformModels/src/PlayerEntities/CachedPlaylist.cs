@@ -107,16 +107,15 @@ namespace Sollato.MultiPlatform.Models.PlayerEntities
         
         /// <summary>
         /// Moves currentPlayIndex forward past gaps, external plays and failed media, and returns
-        /// the first playable item. The ref argument lets the caller keep the index it ended on.
-        /// Media that was never added to MediaFiles comes back as null.
+        /// the first playable item, or null when no playable item remains. The ref argument lets
+        /// the caller keep the index it ended on. Media that was never added to MediaFiles comes
+        /// back as null.
         /// </summary>
         public Tuple<PlaylistItem, MediaFile> GetPlaySequence(ref int currentPlayIndex)
         {
             var playSequenceSelected = false;
-            while (!playSequenceSelected)
+            while (!playSequenceSelected && currentPlayIndex < _plays.Count)
             {
-                // Runs past the end of the list and throws ArgumentOutOfRangeException when no
-                // playable item remains.
                 var currentPlayItem = _plays[currentPlayIndex];
                 
                 if (currentPlayItem.IsGap || currentPlayItem.IsExternalPlay)

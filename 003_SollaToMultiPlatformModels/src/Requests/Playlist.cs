@@ -65,10 +65,10 @@ namespace Sollato.MultiPlatform.Models.Requests
         /// </summary>
         public void SliceContent(DateTime start, DateTime end)
         {
-            // Default start stays 0 when no play begins at or after start, so startInRange records
-            // whether a match was found.
-            var startIndex = 0;
-            var endIndex = ItemPropertyPlayTime.Length;
+            // When no play begins at or after start, startIndex stays past the last play, and when
+            // no play ends by end, endIndex stays 0, so the slice comes out empty.
+            var startIndex = ItemPropertyPlayTime.Length;
+            var endIndex = 0;
             var startInRange = false;
             var endInRange = false;
             // Plays are taken as sorted by time, so the first match marks the start of the range.
@@ -96,9 +96,9 @@ namespace Sollato.MultiPlatform.Models.Requests
             // stay as they are.
             if (startIndex > 0 || endIndex < ItemPropertyPlayTime.Length)
             {
-                // Can be zero when no play fits, and goes negative when the last fitting play
-                // comes before the first one that starts in range; Array.Copy then throws.
-                var slicedLen = endIndex - startIndex;
+                // Zero when no play fits, also when the last fitting play comes before the first
+                // one that starts in range.
+                var slicedLen = Math.Max(0, endIndex - startIndex);
                 var newItemPropertyIndexedCreativeId = new int[slicedLen];
                 var newItemPropertyIndexedCampaignId = new int[slicedLen];
                 var newItemPropertyIndexedGoalId = new int[slicedLen];

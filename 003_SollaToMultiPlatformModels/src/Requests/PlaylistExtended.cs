@@ -16,8 +16,7 @@ namespace Sollato.MultiPlatform.Models.Requests
 
         /// <summary>
         /// Copies fields one by one; collections and arrays are shared with the source, not
-        /// duplicated. MapCreativeIdsNoMediaFile and OrganizationId are not among the copied
-        /// fields, so they keep their default values.
+        /// duplicated.
         /// </summary>
         public PlaylistExtended(Playlist playlist)
         {
@@ -42,6 +41,8 @@ namespace Sollato.MultiPlatform.Models.Requests
             ItemPropertyPlayLength = playlist.ItemPropertyPlayLength;
             ItemPropertyPlayTime = playlist.ItemPropertyPlayTime;
             CreatedFromPriorityDistribution = playlist.CreatedFromPriorityDistribution;
+            MapCreativeIdsNoMediaFile = playlist.MapCreativeIdsNoMediaFile;
+            OrganizationId = playlist.OrganizationId;
             
             // The extra maps start empty even when built from an existing playlist.
             MapIdCampaign = new Dictionary<string, string>();
