@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,6 +12,7 @@ using Sollato.MultiPlatform.Models.ApiRequest;
 using Sollato.MultiPlatform.Models.DTOs;
 using Sollato.MultiPlatform.Models.PlayerEntities;
 using Sollato.MultiPlatform.Models.SollaToApiRequests.POP;
+using Sollato.MultiPlatform.PlayerCore.HttpServices;
 using Sollato.MultiPlatform.PlayerCore.Jobs;
 using Xunit;
 using static Sollato.MultiPlatform.Tests.PlayerHarness;
@@ -87,6 +89,20 @@ namespace Sollato.MultiPlatform.Tests
 
             Assert.True(await player.EventsInteractor.RaiseVerifyPlaylistIdEvent("pl-2"));
             Assert.Equal(1, player.Server.PlaylistCalls);
+
+            // A verify for another id while a reload still downloads its media starts no second one.
+            var image = Creative("img", "IMAGE", "img.png");
+            player.Server.Playlist = Playlist("pl-3", WholeSecond(DateTime.Now), image);
+            player.Media.Files[image.Url] = Bytes;
+            var gate = new TaskCompletionSource<bool>();
+            player.Media.Gate = gate.Task;
+            var reload = player.EventsInteractor.RaiseVerifyPlaylistIdEvent("pl-3");
+            Assert.True(SpinWait.SpinUntil(() => player.Media.Requested.Contains(image.Url), 2000));
+            Assert.True(player.EventsInteractor.RaiseVerifyPlaylistIdEvent("pl-4").Wait(2000));
+            Assert.Equal(2, player.Server.PlaylistCalls);
+            gate.SetResult(true);
+            Assert.True(await reload);
+            Assert.Equal("pl-3", CachedPlaylist.Instance.CurrentPlaylist.Id);
         }
 
         [Fact]
@@ -195,15 +211,40 @@ namespace Sollato.MultiPlatform.Tests
         {
             var player = new PlayerHarness();
             var video = Creative("vid", "VIDEO", "vid.mp4");
-            var playlist = Playlist("pl-5", WholeSecond(DateTime.Now), video);
+            var html = Creative("web", "HTML", "web.zip");
+            var playlist = Playlist("pl-5", WholeSecond(DateTime.Now), video, html);
             player.StateStore.UpdateMediaFilesInStore(player.MediaFilesEventManager.LoadMediaFiles(playlist.MapIndexCreativeId, playlist.MapIdCreative));
-            Assert.Single(player.StateStore.GetFailedMediaFiles());
+            Assert.Equal(2, player.StateStore.GetFailedMediaFiles().Count);
             player.Media.Files[video.Url] = Bytes;
+            // An HTML archive that does not extract stays failed.
+            player.Media.Files[html.Url] = Bytes;
 
             new CreativesStatusJob(player.MediaFilesEventManager, player.StateStore, Log<CreativesStatusJob>()).Execute();
 
-            Assert.Empty(player.StateStore.GetFailedMediaFiles());
+            Assert.Equal("web", Assert.Single(player.StateStore.GetFailedMediaFiles()).CreativeId);
             Assert.True(File.Exists(player.MediaPath("vid.mp4")));
+        }
+
+        [Fact]
+        public async Task HttpRetryPolicy_WaitsThreeToThePowerOfTheAttemptInSeconds()
+        {
+            var delays = new List<TimeSpan>();
+            var sleep = Polly.Utilities.SystemClock.SleepAsync;
+            Polly.Utilities.SystemClock.SleepAsync = (delay, token) =>
+            {
+                delays.Add(delay);
+                return Task.CompletedTask;
+            };
+            try
+            {
+                var response = await HttpPolicies.RetryPolicy(3).ExecuteAsync(() => Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound)));
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            }
+            finally
+            {
+                Polly.Utilities.SystemClock.SleepAsync = sleep;
+            }
+            Assert.Equal(new[] { 3d, 9d, 27d }, delays.Select(d => d.TotalSeconds));
         }
 
         [Fact]

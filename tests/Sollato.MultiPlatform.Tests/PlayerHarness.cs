@@ -217,17 +217,20 @@ namespace Sollato.MultiPlatform.Tests
     }
 
     /// <summary>
-    /// Media bytes by URL; an unknown URL gives null, as when neither store has the file.
+    /// Media bytes by URL, once the gate is open; an unknown URL gives null, as when neither
+    /// store has the file.
     /// </summary>
     public class FakeMedia : IMediaFileService
     {
         public Dictionary<string, byte[]> Files { get; } = new Dictionary<string, byte[]>();
         public List<string> Requested { get; } = new List<string>();
+        public Task Gate { get; set; } = Task.CompletedTask;
 
-        public Task<byte[]> DownloadFile(string url)
+        public async Task<byte[]> DownloadFile(string url)
         {
             Requested.Add(url);
-            return Task.FromResult(Files.TryGetValue(url, out var bytes) ? bytes : null);
+            await Gate;
+            return Files.TryGetValue(url, out var bytes) ? bytes : null;
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using Sollato.MultiPlatform.Models.DTOs;
@@ -47,9 +48,6 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
 
         public async Task<bool> RaiseVerifyPlaylistIdEvent(string playlistId)
         {
-            // The flag is cleared on every verify call, so the in-process check below never sees a
-            // reload still running from an earlier call.
-            PlaylistEventInProcess = false;
             _logger.LogDebug($"Executing RaiseVerifyPlaylistIdEvent playlistId: {playlistId}");
             // Returning false tells the caller that no playlist request is currently allowed.
             if (!_playerStateStore.CanRequestPlaylist())
@@ -82,47 +80,62 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
         {
             _logger.LogDebug($"!PlaylistEventInProcess and Can Get Playlist playlistId: {playlistId}");
             // Marks the reload as running until the new media files are in the store and old ones
-            // are removed.
+            // are removed, or until the reload fails.
             PlaylistEventInProcess = true;
-            // The requested id is stored first; it is overwritten with the id the server actually
-            // returned once the download finishes.
-            _playerStateStore.SetPlaylistId(playlistId);
-            if (raisePlaylistEvents)
+            try
             {
-                _playerStateStore.RaiseNewPlaylistEvent();
+                // The requested id is stored first; it is overwritten with the id the server
+                // actually returned once the download finishes.
+                _playerStateStore.SetPlaylistId(playlistId);
+                if (raisePlaylistEvents)
+                {
+                    _playerStateStore.RaiseNewPlaylistEvent();
+                }
+
+                // A null playlist from the server throws here; the in-process flag is still
+                // cleared.
+                var playlist = await _playlistEventManager.GetPlaylistFromServer();
+                _logger.LogInformation($"New playlist returned from server. Id:{playlist.Id}, CreateDate: {playlist.CreateDate}");
+
+                _playerStateStore.RaiseMediaFilesStartDownloadEvent();
+                ConcurrentDictionary<string, MediaFile> mediaFiles;
+                try
+                {
+                    mediaFiles =
+                        await _mediaFilesEventManager.PrepareMediaFiles(playlist.MapIndexCreativeId, playlist.MapIdCreative);
+                    _logger.LogInformation("Playlist Media Files are downloaded " + playlistId);
+                }
+                finally
+                {
+                    // Raised also when PrepareMediaFiles throws, so the end event always follows
+                    // the start.
+                    _playerStateStore.RaiseMediaFilesEndDownloadEvent();
+                }
+
+                _playerStateStore.SetPlaylistId(playlist.Id);
+                _playerStateStore.SetCurrentPlaylistForPlayer(playlist);
+
+                // Resetting the play index and last external play ticks to -1 makes playback start
+                // from the beginning of the new playlist and lets any external play qualify.
+                var updatedPlayerSettings = _playerStateStore.GetPlayerSettings();
+                updatedPlayerSettings.CurrentPlayIndex = -1;
+                updatedPlayerSettings.LastExternalPlayTicks = -1;
+                _playerStateStore.SetPlayerSettings(updatedPlayerSettings);
+                await _settingsManager.SetPlayerSettingsAsync(updatedPlayerSettings);
+
+                // Media files are swapped only after the new playlist and settings are stored, and
+                // the files replaced are deleted afterwards.
+                var oldMediaFiles = _playerStateStore.UpdateMediaFilesInStore(mediaFiles);
+
+                _logger.LogDebug("Update Player State Store with Current Playlist " + playlistId);
+                _mediaFilesEventManager.RemoveOldMediaFiles(oldMediaFiles);
+                _logger.LogInformation("Delete old Media Files done " + playlistId);
+            }
+            finally
+            {
+                PlaylistEventInProcess = false;
             }
 
-            // A null playlist from the server would throw here, leaving the in-process flag set.
-            var playlist = await _playlistEventManager.GetPlaylistFromServer();
-            _logger.LogInformation($"New playlist returned from server. Id:{playlist.Id}, CreateDate: {playlist.CreateDate}");
-
-            _playerStateStore.RaiseMediaFilesStartDownloadEvent();
-            var mediaFiles =
-                await _mediaFilesEventManager.PrepareMediaFiles(playlist.MapIndexCreativeId, playlist.MapIdCreative);
-            _logger.LogInformation("Playlist Media Files are downloaded " + playlistId);
-
-            _playerStateStore.RaiseMediaFilesEndDownloadEvent();
-
-            _playerStateStore.SetPlaylistId(playlist.Id);
-            _playerStateStore.SetCurrentPlaylistForPlayer(playlist);
-
-            // Resetting the play index and last external play ticks to -1 makes playback start
-            // from the beginning of the new playlist and lets any external play qualify.
-            var updatedPlayerSettings = _playerStateStore.GetPlayerSettings();
-            updatedPlayerSettings.CurrentPlayIndex = -1;
-            updatedPlayerSettings.LastExternalPlayTicks = -1;
-            _playerStateStore.SetPlayerSettings(updatedPlayerSettings);
-            await _settingsManager.SetPlayerSettingsAsync(updatedPlayerSettings);
-            
-            // Media files are swapped only after the new playlist and settings are stored, and the
-            // files replaced are deleted afterwards.
-            var oldMediaFiles = _playerStateStore.UpdateMediaFilesInStore(mediaFiles);
-
-            _logger.LogDebug("Update Player State Store with Current Playlist " + playlistId);
-            _mediaFilesEventManager.RemoveOldMediaFiles(oldMediaFiles);
-            _logger.LogInformation("Delete old Media Files done " + playlistId);
-
-            PlaylistEventInProcess = false;
             if (raisePlaylistEvents)
             {
                 _playerStateStore.RaiseNewPlaylistEvent();

@@ -22,7 +22,7 @@ namespace Sollato.MultiPlatform.PlayerCore.HttpServices
                            msg.StatusCode == HttpStatusCode.NotAcceptable)
                 .WaitAndRetryAsync(
                     retryCount,
-                    attempt => TimeSpan.FromSeconds(Math.Pow(3, retryCount)));
+                    attempt => TimeSpan.FromSeconds(Math.Pow(3, attempt)));
         }
 
         /// <summary>

@@ -25,6 +25,11 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
         public void Execute()
         {
             var inventoryId = _playerStateStore.GetInventoryId();
+            // As in the heartbeat, there is nothing to ask for before an inventory id is stored.
+            if (string.IsNullOrEmpty(inventoryId))
+            {
+                return;
+            }
             
             _logger.LogInformation($"Executing InventoryStatusJob for inventoryId: {inventoryId} at {DateTime.UtcNow} (UTC).");
 

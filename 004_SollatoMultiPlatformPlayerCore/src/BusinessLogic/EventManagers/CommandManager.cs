@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using FluentScheduler;
@@ -86,11 +87,18 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
 
             _playerStateStore.RaiseMediaFilesStartDownloadEvent();
             // latest playlist, let's try downloading all the mediafiles
-            var mediaFiles =
+            ConcurrentDictionary<string, MediaFile> mediaFiles;
+            try
+            {
+                mediaFiles =
                     await _mediaFilesEventManager.PrepareMediaFiles(playlist.MapIndexCreativeId, playlist.MapIdCreative);
-                // The end event is raised before the store is updated, and it is skipped if
-                // PrepareMediaFiles throws, so the end event may never follow the start.
+            }
+            finally
+            {
+                // The end event is raised before the store is updated, also when
+                // PrepareMediaFiles throws, so the end event always follows the start.
                 _playerStateStore.RaiseMediaFilesEndDownloadEvent();
+            }
             
                 // set player state store content playlist id to can be able to process the requests document
                 _playerStateStore.SetPlaylistId(playlist.Id);

@@ -91,6 +91,10 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                 {
                     _logger.LogError("ElastAlert: Error while extracting zip archive: " + JsonConvert.SerializeObject(creative, Formatting.Indented));
                     _logger.LogError(e.Message + ": " + e.StackTrace);
+                    // As when the download fails, so the creatives status job tries it again.
+                    mediaFile.FilePath = creative.Url;
+                    mediaFile.Failed = true;
+                    return false;
                 }
             }
             else
