@@ -52,8 +52,9 @@ namespace Sollato.MultiPlatform.Tests
                     data.WriteBytes("media/img.png", File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Resources", "drawable", "fallback.png")));
                 }))
                 {
-                    Until(() => page.Label("uniqueCode").Text.StartsWith("LVD-") && Playing(page)?.EndsWith("img.png") == true, 40);
-                    Assert.False(page.FindByName<StackLayout>("splashDiv").IsVisible);
+                    // The splash is hidden on the main thread while the video view is given its media.
+                    Until(() => page.Label("uniqueCode").Text.StartsWith("LVD-") && Playing(page)?.EndsWith("img.png") == true
+                        && !page.FindByName<StackLayout>("splashDiv").IsVisible, 40);
 
                     server.Write("players.json", new Dictionary<string, object>());
                     Until(() => page.FindByName<StackLayout>("splashDiv").IsVisible && !page.FindByName<VideoView>("creativePlayer").IsVisible, 30);
