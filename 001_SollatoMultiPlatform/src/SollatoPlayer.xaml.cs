@@ -424,16 +424,17 @@ namespace Sollato.MultiPlatform
                     {
                         Dictionary<string, object> programmaticConfiguration = playerDto.GetProgrammaticConfiguration();
                         // As in the preload, the configuration is sent 500 ms after the load, once
-                        // the page can take it. Here the page loads without a preload window, so
-                        // the PLAY message follows the configuration after only 200 ms.
+                        // the page can take it.
                         Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
                         {
                             PostPlayerConfigurationEventToHtml(_webView1, programmaticConfiguration, playerDto.Advertisement.CreativeId);
-                            return false;
-                        });
-                        Device.StartTimer(TimeSpan.FromMilliseconds(700), () =>
-                        {
-                            PostPlayEventToHtml(_webView1);
+                            // Here the page loads without a preload window, so the PLAY message
+                            // follows the configuration after only 200 ms.
+                            Device.StartTimer(TimeSpan.FromMilliseconds(200), () =>
+                            {
+                                PostPlayEventToHtml(_webView1);
+                                return false;
+                            });
                             return false;
                         });
                     }
