@@ -88,7 +88,18 @@ namespace Sollato.MultiPlatform.Tests
                 Until(() => Shows(page, "htmlRender2", "second") && !page.FindByName<WebView>("htmlRender1").IsVisible, 15);
 
                 store.RaiseProcessPopEvent();
-                Until(() => File.ReadAllText(player.FileSystem.PopChunkFile, Encoding.Unicode).Contains("\"img\""));
+                // The pop manager writes the file with no sharing, so a read meanwhile fails.
+                Until(() =>
+                {
+                    try
+                    {
+                        return File.ReadAllText(player.FileSystem.PopChunkFile, Encoding.Unicode).Contains("\"img\"");
+                    }
+                    catch (IOException)
+                    {
+                        return false;
+                    }
+                });
             }
             finally
             {
