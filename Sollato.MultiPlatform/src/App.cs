@@ -8,7 +8,6 @@ using Sollato.MultiPlatform.PlayerCore.Interfaces;
 using Sollato.MultiPlatform.PlayerCore.Jobs;
 using Sollato.MultiPlatform.PlayerCore.SollaToSdk;
 using Sollato.MultiPlatform.PlayerCore.Utils;
-using Sollato.MultiPlatform.PlayerCoreCore.BusinessLogic;
 using Sollato.MultiPlatform.Services;
 using Microsoft.Extensions.Logging;
 using Xamarin.Forms;

@@ -18,7 +18,6 @@ using Sollato.MultiPlatform.Models.SollaToApiRequests.Playlist;
 using Sollato.MultiPlatform.PlayerCore.BusinessLogic;
 using Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;
-using Sollato.MultiPlatform.PlayerCoreCore.BusinessLogic;
 using Sollato.MultiPlatform.Services;
 using Xunit;
 

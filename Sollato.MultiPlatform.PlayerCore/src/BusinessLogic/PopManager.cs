@@ -10,7 +10,7 @@ using Sollato.MultiPlatform.PlayerCore.Utils;
 using Microsoft.Extensions.Logging;
 using RestSharp;
 
-namespace Sollato.MultiPlatform.PlayerCoreCore.BusinessLogic
+namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
 {
     /// <summary>
     /// Sends new proof-of-play records and keeps unsent ones in a local chunk file, retrying stored
