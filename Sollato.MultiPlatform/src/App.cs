@@ -33,7 +33,7 @@ namespace Sollato.MultiPlatform
             var mediaFileService = new MediaFileService(new HttpClient(new HttpRetryHandler(new HttpClientHandler())), loggerFactory.CreateLogger<MediaFileService>(), appSettingsManager);
             var mediaFilesEventManager = new MediaFilesEventManager(localFileSystem, mediaFileService, loggerFactory.CreateLogger<MediaFilesEventManager>());
             var playlistEventManager = new PlaylistEventManager(sollaToSdkClient, localFileSystem, playerStateStore, loggerFactory.CreateLogger<PlaylistEventManager>());
-            var commandManager = new CommandManager(loggerFactory.CreateLogger<PlayerStateStore>(), playlistEventManager, mediaFilesEventManager, playerStateStore, localFileSystem, settingsManager);
+            var commandManager = new CommandManager(loggerFactory.CreateLogger<CommandManager>(), playlistEventManager, mediaFilesEventManager, playerStateStore, localFileSystem, settingsManager);
             var playerEventsInteractor = new PlayerEventsInteractor(playerStateStore, loggerFactory.CreateLogger<PlayerEventsInteractor>(), playlistEventManager,
                 mediaFilesEventManager, sollaToSdkClient, localFileSystem, commandManager, settingsManager);
             var playbackManager = new PlaybackManager(hardwareIdentityManager, playerStateStore, playerEventsInteractor, playlistEventManager,

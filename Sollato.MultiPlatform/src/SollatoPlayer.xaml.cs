@@ -145,14 +145,14 @@ namespace Sollato.MultiPlatform
             }
         }
 
-        private void OnRegistrationDuidFetchedEvent(object sender, string duid)
+        private void OnRegistrationDuidFetchedEvent(object sender, string registrationId)
         {
             // On this path the player DUID is shown as the MAC address, next to the registration
             // code.
             var macAddress = _playerStateStore.GetPlayerDuid();
             Device.BeginInvokeOnMainThread(() =>
             {
-                _uniqueCodeLabel.Text = "LVD-" + duid;
+                _uniqueCodeLabel.Text = "LVD-" + registrationId;
 
                 if (_useMacAddressAsDuid)
                 {

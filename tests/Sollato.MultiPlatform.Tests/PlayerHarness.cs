@@ -61,7 +61,7 @@ namespace Sollato.MultiPlatform.Tests
             StateStore = new PlayerStateStore(SettingsManager, Log<PlayerStateStore>(), Settings);
             MediaFilesEventManager = new MediaFilesEventManager(FileSystem, Media, Log<MediaFilesEventManager>());
             PlaylistEventManager = new PlaylistEventManager(Server, FileSystem, StateStore, Log<PlaylistEventManager>());
-            CommandManager = new CommandManager(Log<PlayerStateStore>(), PlaylistEventManager, MediaFilesEventManager, StateStore, FileSystem, SettingsManager);
+            CommandManager = new CommandManager(Log<CommandManager>(), PlaylistEventManager, MediaFilesEventManager, StateStore, FileSystem, SettingsManager);
             EventsInteractor = new PlayerEventsInteractor(StateStore, Log<PlayerEventsInteractor>(), PlaylistEventManager, MediaFilesEventManager, Server, FileSystem, CommandManager, SettingsManager);
             PlaybackManager = new PlaybackManager(new HardwareIdentityManager(), StateStore, EventsInteractor, PlaylistEventManager, Log<PlaybackManager>(), MediaFilesEventManager, Server, Settings, FileSystem,
                 Log<PlayerCore.Jobs.PlayerStatusHeartbeatJob>(), Log<PlayerCore.Jobs.PlaylistReloadJob>(), SettingsManager, Log<PlayerCore.Jobs.CreativesStatusJob>(),
@@ -125,7 +125,7 @@ namespace Sollato.MultiPlatform.Tests
             var info = PlayerInfo.Instance;
             info.DeviceId = null;
             info.InventoryId = null;
-            info.IsPlayerPlayling = false;
+            info.IsPlayerPlaying = false;
         }
 
         /// <summary>
@@ -277,9 +277,9 @@ namespace Sollato.MultiPlatform.Tests
             return Answer(HttpStatusCode.OK, true);
         }
 
-        public IRestResponse SendPlayerPopChunk(string duid, PopChunkRequest commandRequest)
+        public IRestResponse SendPlayerPopChunk(string duid, PopChunkRequest popChunkRequest)
         {
-            SentPops.Add(commandRequest);
+            SentPops.Add(popChunkRequest);
             return new RestResponse { StatusCode = PopAnswers.Count > 0 ? PopAnswers.Dequeue() : HttpStatusCode.OK };
         }
 

@@ -36,7 +36,7 @@ namespace Sollato.MultiPlatform.Models.PlayerEntities
         public string ApiKey { get; set; }
         public string Version { get; set; }
         public string Firmware { get; set; }
-        public bool IsPlayerPlayling { get; set; }
+        public bool IsPlayerPlaying { get; set; }
         public List<string> MacAddresses { get; set; }
         /// <summary>
         /// Ids reported by the BroadSign integration.

@@ -68,7 +68,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
 
             // Even when no reload happened, playback is started from the locally saved playlist if
             // the player is idle.
-            if (!_playerStateStore.IsPlayerPlayling())
+            if (!_playerStateStore.IsPlayerPlaying())
             {
                 await ForcePlayerToStartPlayingContentAsync();
             }

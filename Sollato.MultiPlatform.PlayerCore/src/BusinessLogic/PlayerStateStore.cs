@@ -319,12 +319,12 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
         {
             // Example: created at 0h, expires at 24h. The threshold is 12h, so at hour 13 a
             // refresh is forced.
-            double doubleCommandInitiationRate = 0.5; // after half of the playlist expire date has passed we 
+            double forceRefreshRate = 0.5; // after half of the playlist expire date has passed we 
             //     will consider refreshing the playlist
-            var playlistDuration = (_cachedPlaylist.CurrentPlaylist.ExpireDate.Ticks -
-                                    _cachedPlaylist.CurrentPlaylist.CreateDate.Ticks) * doubleCommandInitiationRate;
+            var forceRefreshThreshold = (_cachedPlaylist.CurrentPlaylist.ExpireDate.Ticks -
+                                         _cachedPlaylist.CurrentPlaylist.CreateDate.Ticks) * forceRefreshRate;
             var timeElapsed = DateTime.Now.Ticks - _cachedPlaylist.CurrentPlaylist.CreateDate.Ticks;
-            var playlistForceRefreshTime = timeElapsed > playlistDuration;
+            var playlistForceRefreshTime = timeElapsed > forceRefreshThreshold;
 
             var totalDuration =
                 _cachedPlaylist.CurrentPlaylist.ExpireDate.Ticks - _cachedPlaylist.CurrentPlaylist.CreateDate.Ticks;
@@ -384,14 +384,14 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
             _mainPlayerInfo.Firmware = firmware;
         }
         /// <inheritdoc/>
-        public bool IsPlayerPlayling()
+        public bool IsPlayerPlaying()
         {
-            return _mainPlayerInfo.IsPlayerPlayling;
+            return _mainPlayerInfo.IsPlayerPlaying;
         }
         /// <inheritdoc/>
         public void SetPlaylistPlaying(bool indicator)
         {
-            _mainPlayerInfo.IsPlayerPlayling = indicator;
+            _mainPlayerInfo.IsPlayerPlaying = indicator;
         }
         /// <inheritdoc/>
         public bool GetIsPlayerRegistered()
@@ -401,7 +401,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
         /// <inheritdoc/>
         public bool GetPlaylistPlaying()
         {
-            return _mainPlayerInfo.IsPlayerPlayling;
+            return _mainPlayerInfo.IsPlayerPlaying;
         }
         /// <inheritdoc/>
         public string GetInventoryId()

@@ -41,7 +41,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Interfaces
 
         Task<byte[]> ReadByteAsync(string filePath);
 
-        void DeleteFile(string fileFilePath);
+        void DeleteFile(string filePath);
 
         void DeleteDirectory(string filePath, bool recursive);
 

@@ -60,7 +60,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Interfaces
         /// Takes media file ids, not MediaFile objects.
         /// </summary>
         void MarkDownloadedMediaFiles(List<string> mediaFileIds);
-        bool IsPlayerPlayling();
+        bool IsPlayerPlaying();
         void SetPlaylistPlaying(bool indicator);
         bool GetPlaylistPlaying();
         void SetInventoryData(InventoryContextDto resultData);

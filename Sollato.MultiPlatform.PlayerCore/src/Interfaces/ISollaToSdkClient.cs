@@ -36,6 +36,6 @@ namespace Sollato.MultiPlatform.PlayerCore.Interfaces
         /// Unlike the other calls, this hands back the raw RestSharp response, so callers must read
         /// the status and content themselves.
         /// </summary>
-        IRestResponse SendPlayerPopChunk(string duid, PopChunkRequest commandRequest);
+        IRestResponse SendPlayerPopChunk(string duid, PopChunkRequest popChunkRequest);
     }
 }

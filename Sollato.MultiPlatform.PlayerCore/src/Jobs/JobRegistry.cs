@@ -22,14 +22,14 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
             ILogger<PlaylistReloadJob> loggerPlaylistReloadJob,
             ILogger<CreativesStatusJob> loggerCreativesStatusJob,
             ILogger<ApplicationRestartJob> loggerApplicationRestartJob,
-            ILogger<ProcessPopsJob> loggeerProcessPopsJob,
+            ILogger<ProcessPopsJob> loggerProcessPopsJob,
             ILogger<InventoryStatusJob> loggerInventoryStatusJob,
             IAppSettingsManager appSettingsManager)
         {
             // A missing or non-numeric setting falls back to a 60 second heartbeat.
-            var hearbeatIntervalSeconds = appSettingsManager.GetSettings("recurringHeartbeatJobIntervalInSeconds");
+            var heartbeatIntervalSeconds = appSettingsManager.GetSettings("recurringHeartbeatJobIntervalInSeconds");
             var recurringHeartbeatJobIntervalInSeconds = 60;
-            if (!int.TryParse(hearbeatIntervalSeconds, out recurringHeartbeatJobIntervalInSeconds))
+            if (!int.TryParse(heartbeatIntervalSeconds, out recurringHeartbeatJobIntervalInSeconds))
                 recurringHeartbeatJobIntervalInSeconds = 60;
             // The heartbeat runs once at startup, then on the set interval.
             Schedule(new PlayerStatusHeartbeatJob(playerEventsInteractor, playerStateStore, sollaToSdkClient, loggerPlayerStatusHeartbeatJob))
@@ -62,7 +62,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
             bool.TryParse(popRecurringJobEnabled, out var isPopRecurringJobEnabled);
             if (isPopRecurringJobEnabled)
             {
-                Schedule(new ProcessPopsJob(playerStateStore, loggeerProcessPopsJob))
+                Schedule(new ProcessPopsJob(playerStateStore, loggerProcessPopsJob))
                     .NonReentrant()
                     .ToRunEvery(10)
                     .Minutes();

@@ -123,7 +123,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
                     _playerStateStore.SetPlayerConnection(false);
                     // When the server cannot be reached, playback starts from local content so the
                     // screen does not sit idle.
-                    if (!_playerStateStore.IsPlayerPlayling())
+                    if (!_playerStateStore.IsPlayerPlaying())
                     {
                         _logger.LogInformation("Forcing player to start playing content.");
                         _playerEventsInteractor.ForcePlayerToStartPlayingContentAsync().GetAwaiter().GetResult();

@@ -22,8 +22,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
 
         public void Execute() {
             _logger.LogInformation($"Starting PlaylistReloadJob() at {DateTime.UtcNow} (UTC).");
-            // Item2 is the player context from the info and context tuple.
-            var playlistId = _playerStateStore.GetPlayerInfoAndContext().Item2.PlaylistId;
+            var playlistId = _playerStateStore.GetPlayerInfoAndContext().PlayerContext.PlaylistId;
             _logger.LogInformation("Current playlistId: " + playlistId);
             _playerEventsInteractor.ReloadPlaylist(playlistId, false).GetAwaiter().GetResult();
             _logger.LogInformation("Executed job to refresh the playlist with Id " + playlistId);

@@ -87,7 +87,7 @@ namespace Sollato.MultiPlatform.PlayerCore.SollaToSdk
             return ExecuteApiRestRequest<PlayerStatusDto>(restRequest);
         }
 
-        public IRestResponse SendPlayerPopChunk(string duid, PopChunkRequest commandRequest)
+        public IRestResponse SendPlayerPopChunk(string duid, PopChunkRequest popChunkRequest)
         {
             var restRequest =
                 new RestRequest($"/player-pops/{duid}", Method.POST)
@@ -97,7 +97,7 @@ namespace Sollato.MultiPlatform.PlayerCore.SollaToSdk
 
             // The request is serialized here to a JSON string and that string is passed as the
             // body, not the object itself.
-            var jsonData = JsonConvert.SerializeObject(commandRequest);
+            var jsonData = JsonConvert.SerializeObject(popChunkRequest);
             restRequest.AddJsonBody(jsonData);
 
             // Returns the raw RestSharp response, so the caller handles status and errors for POP

@@ -18,12 +18,12 @@ namespace Sollato.MultiPlatform.PlayerCore.Utils
         public AzureUrl(string url)
         {
             // The Uri constructor throws on a malformed or relative address.
-            var splittedUrl = new Uri(url);
-            Protocol = splittedUrl.Scheme;
-            HostName = splittedUrl.Host;
+            var uri = new Uri(url);
+            Protocol = uri.Scheme;
+            HostName = uri.Host;
             // Empty segments from leading, trailing or doubled slashes are dropped, so the
             // container is always the first real segment.
-            FilePathHierarchy = splittedUrl.AbsolutePath
+            FilePathHierarchy = uri.AbsolutePath
                 .Split("/")
                 .Where(x => !string.IsNullOrEmpty(x))
                 .ToArray();

@@ -27,11 +27,11 @@ namespace Sollato.MultiPlatform.Services
         /// each construct an instance; the constructor only creates missing folders, so a second
         /// run repeats no harmful step.
         /// </summary>
-        private static AndroidFileSystem _this = null;
+        private static AndroidFileSystem _instance = null;
 
         public static AndroidFileSystem GetInstance()
         {
-            return _this ?? (_this = new AndroidFileSystem());
+            return _instance ?? (_instance = new AndroidFileSystem());
         }
 
         public const String FileSystemDirectory = "SollatoPlayerContent";
@@ -125,9 +125,9 @@ namespace Sollato.MultiPlatform.Services
             return bytes;
         }
 
-        public void DeleteFile(string fileFilePath)
+        public void DeleteFile(string filePath)
         {
-            File.Delete(fileFilePath);
+            File.Delete(filePath);
         }
 
         /// <summary>

@@ -15,14 +15,14 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
     /// </summary>
     public class CommandManager : ICommandManager
     {
-        private readonly ILogger<PlayerStateStore> _logger;
+        private readonly ILogger<CommandManager> _logger;
         private readonly IPlaylistEventManager _playlistEventManager;
         private readonly IMediaFilesEventManager _mediaFilesEventManager;
         private readonly IPlayerStateStore _playerStateStore;
         private readonly ISettingsManager _settingsManager;
         private readonly ILocalFileSystem _localFileSystem;
 
-        public CommandManager(ILogger<PlayerStateStore> logger, IPlaylistEventManager playlistEventManager,
+        public CommandManager(ILogger<CommandManager> logger, IPlaylistEventManager playlistEventManager,
             IMediaFilesEventManager mediaFilesEventManager, IPlayerStateStore playerStateStore,
             ILocalFileSystem localFileSystem, ISettingsManager settingsManager)
         {

@@ -86,12 +86,12 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                 _logger.LogInformation("Using DeviceInfo as duid. " + uniqueId);
             }
 
-            List<string> macAddress = _hardwareIdentityManager.GetMacAddressList(useMacAddress);
-            _logger.LogInformation("The Player UUID is: " + uniqueId + ". Mac addresses: " + string.Join("; ", macAddress));
+            List<string> macAddresses = _hardwareIdentityManager.GetMacAddressList(useMacAddress);
+            _logger.LogInformation("The Player UUID is: " + uniqueId + ". Mac addresses: " + string.Join("; ", macAddresses));
             _playerStateStore.SetDeviceId(uniqueId);
 
             _playerStateStore.SetApiKey(apiKey);
-            _playerStateStore.SetMacAddressList(macAddress);
+            _playerStateStore.SetMacAddressList(macAddresses);
             string deviceInfo = _hardwareIdentityManager.GetDeviceInfo();
             _logger.LogInformation("Device info " + deviceInfo);
             _playerStateStore.SetFirmware(deviceInfo);

@@ -33,10 +33,10 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
 
             // A null read counts as unreadable content; the file is then overwritten with
             // defaults, discarding what it held.
-            var s = await _localFileSystem.ReadJsonAsync<PlayerSettings>(settingsFile);
-            if (s != null)
+            var savedSettings = await _localFileSystem.ReadJsonAsync<PlayerSettings>(settingsFile);
+            if (savedSettings != null)
             {
-                return s;
+                return savedSettings;
             }
 
             await _localFileSystem.OverwriteJsonAsync<PlayerSettings>(settingsFile, defaultSettings);
