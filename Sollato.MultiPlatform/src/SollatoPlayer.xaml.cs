@@ -1,4 +1,5 @@
 using LibVLCSharp.Forms.Shared;
+using Sollato.MultiPlatform.Models;
 using Sollato.MultiPlatform.Models.ApiRequest;
 using Sollato.MultiPlatform.Models.DTOs;
 using Sollato.MultiPlatform.Models.PlayerEntities;
@@ -115,7 +116,7 @@ namespace Sollato.MultiPlatform
 
             Task.Run(() =>
             {
-                string apiKey = _appSettingsManager.GetSettings("api_key");
+                string apiKey = _appSettingsManager.GetSettings(Constants.ApiKey);
                 _playbackManager.InitializeConnection(apiKey);
             });
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
+using Sollato.MultiPlatform.Models;
 using Sollato.MultiPlatform.Models.DTOs;
 using Sollato.MultiPlatform.Models.PlayerEntities;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;
@@ -22,8 +23,6 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
         private readonly PlayerContext _currentPlayerContext = PlayerContext.Instance;
         private readonly ISettingsManager _settingsManager;
         private readonly ILogger<PlayerStateStore> _logger;
-
-        public const string EmptyMongoObjectId = "000000000000000000000000";
 
         public event EventHandler PlaybackStartEvent;
         public event EventHandler PlaybackStopEvent;
@@ -212,7 +211,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
         public bool CanGetPlaylist(string playlistId)
         {
             // checking if the playlist id provided is different than the current one
-            if (playlistId.Equals(EmptyMongoObjectId) || playlistId != _currentPlayerContext.PlaylistId)
+            if (playlistId.Equals(Constants.EmptyMongoObjectId) || playlistId != _currentPlayerContext.PlaylistId)
             {
                 return true;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Sollato.MultiPlatform.Models;
 using Sollato.MultiPlatform.Models.DTOs;
 using Sollato.MultiPlatform.Models.PlayerEntities;
 
@@ -15,7 +16,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
             var play = plays.FirstOrDefault(play =>
                 play.IsExternalPlay
                 && play.StartTicks > lastExternalPlayTicks
-                && Math.Abs(play.Time.Subtract(externalFillerStart).TotalSeconds) <= 180);
+                && Math.Abs(play.Time.Subtract(externalFillerStart).TotalSeconds) <= Constants.ExternalPlayThresholdSeconds);
             return play;
         }
 
@@ -64,8 +65,8 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
                 IsFallback = true,
                 CreativeId = randomCreative?.CreativeId,
                 CreativeName = randomCreative?.Creative?.Name,
-                CampaignId = "000000000000000000000000",
-                GoalId = "000000000000000000000000"
+                CampaignId = Constants.EmptyMongoObjectId,
+                GoalId = Constants.EmptyMongoObjectId
             };
 
             // Without any creative, a bundled portrait image is shown as an IMAGE type.
@@ -76,7 +77,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
                 {
                     Type = randomCreative?.Creative?.Type ?? CreativeType.Image.ToString()
                 },
-                FilePath = randomCreative?.FilePath ?? "images/ralrerix_portrait.jpg"
+                FilePath = randomCreative?.FilePath ?? Constants.WebContainerStaticFallback
             };
             // The filler type is the chosen creative's placement, or null when nothing was picked.
             return new FillerCreative((playlistItem, mediaFile), randomCreative?.Creative?.Placement);
