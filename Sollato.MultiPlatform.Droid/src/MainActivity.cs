@@ -275,7 +275,7 @@ namespace Sollato.MultiPlatform.Droid
 
         private static void LogMessage(string message, string duid)
         {
-            var client = new RestClient($"https://logstash.example:5046");
+            var client = new RestClient("https://logstash.example:5046");
             // 5000 ms caps the blocking Execute call at 5 seconds.
             client.Timeout = 5000;
             var request = new RestRequest(Method.POST);

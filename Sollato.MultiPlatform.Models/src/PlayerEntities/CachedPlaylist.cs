@@ -113,8 +113,7 @@ namespace Sollato.MultiPlatform.Models.PlayerEntities
         /// </summary>
         public Tuple<PlaylistItem, MediaFile> GetPlaySequence(ref int currentPlayIndex)
         {
-            var playSequenceSelected = false;
-            while (!playSequenceSelected && currentPlayIndex < _plays.Count)
+            while (currentPlayIndex < _plays.Count)
             {
                 var currentPlayItem = _plays[currentPlayIndex];
                 

@@ -195,7 +195,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
                 // failed to load.
                 var failedCreatives = _mediaFilesEventManager
                     .LoadMediaFiles(localOfflinePlaylist.MapIndexCreativeId, localOfflinePlaylist.MapIdCreative)
-                    .Select(s => s.Value).ToList().Any(a => a.Failed);
+                    .Select(s => s.Value).Any(a => a.Failed);
 
                 if (!failedCreatives)
                 {

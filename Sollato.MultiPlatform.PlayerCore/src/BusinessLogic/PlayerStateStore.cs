@@ -107,7 +107,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
         {
             // Reads the old value before overwriting it, so the event fires on a real transition
             // and not on every repeated report.
-            var hasStateChanged = !((_currentPlayerContext.IsConnected) == isConnected);
+            var hasStateChanged = _currentPlayerContext.IsConnected != isConnected;
             _currentPlayerContext.IsConnected = isConnected;
             var isRegistered = !string.IsNullOrEmpty(_currentPlayerContext.RegistrationId);
 
@@ -122,7 +122,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
         {
             // The event fires only when the id actually changes. Setting the same value again,
             // including null to null, stays silent.
-            var isChanged = (_currentPlayerContext.RegistrationId != dataUniqueCode);
+            var isChanged = _currentPlayerContext.RegistrationId != dataUniqueCode;
 
             _currentPlayerContext.RegistrationId = dataUniqueCode;
             if (isChanged)
@@ -295,7 +295,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
                 _logger.LogInformation("ElastAlert: PlayerSettings is null.");
                 // Lazily loads settings from the settings manager when none are in the context.
                 // This is the only await in the method.
-                _currentPlayerContext.PlayerSettings = (await _settingsManager.GetPlayerSettingsAsync());
+                _currentPlayerContext.PlayerSettings = await _settingsManager.GetPlayerSettingsAsync();
             }
 
             var difference = Math.Floor(requestTime.Subtract(currentPlayTime).TotalSeconds);
@@ -360,12 +360,12 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic
             }
 
             _logger.LogInformation($"Setting BroadSign data: playerId: {playerId}, frameId: {frameId}, displayUnitId: {displayUnitId}");
-            _mainPlayerInfo.BroadSignInfo = (new BroadSignPlayerInfo
+            _mainPlayerInfo.BroadSignInfo = new BroadSignPlayerInfo
             {
                 PlayerId = playerId,
                 FrameId = frameId,
                 DisplayUnitId = displayUnitId
-            });
+            };
         }
         /// <inheritdoc/>
         public void SetPlayerSettings(PlayerSettings settings)

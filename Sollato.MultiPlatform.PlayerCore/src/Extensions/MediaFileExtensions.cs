@@ -12,9 +12,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
             var index = filePath.IndexOf("fs", StringComparison.Ordinal);
             if (index >= 0)
             {
-                var httpAddress = filePath.Remove(0, index);
-                httpAddress = $"{appBaseUrl}/{httpAddress}";
-                return httpAddress;
+                return $"{appBaseUrl}/{filePath.Remove(0, index)}";
             }
             return filePath;
         }

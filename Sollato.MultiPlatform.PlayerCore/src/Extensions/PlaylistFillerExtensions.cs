@@ -13,11 +13,10 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
         {
             // Takes the first external play after the last one used whose scheduled time is within
             // 180 seconds either side of the filler start; list order decides ties.
-            var play = plays.FirstOrDefault(play =>
+            return plays.FirstOrDefault(play =>
                 play.IsExternalPlay
                 && play.StartTicks > lastExternalPlayTicks
                 && Math.Abs(play.Time.Subtract(externalFillerStart).TotalSeconds) <= Constants.ExternalPlayThresholdSeconds);
-            return play;
         }
 
         public static FillerCreative FindNextFillerWithinTolerance(this CachedPlaylist playlist, long lastExternalPlayTicks, DateTime externalFillerStart)
@@ -52,7 +51,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
 
             // With an empty pool Next(0) returns 0, so the count check is what yields null rather
             // than an index error.
-            var randomCreative = creativeIndex >= 0 && creatives.Count > 0
+            var randomCreative = creatives.Count > 0
                 ? creatives[creativeIndex]
                 : null;
 
@@ -72,7 +71,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Extensions
             // Without any creative, a bundled portrait image is shown as an IMAGE type.
             var mediaFile = new MediaFile
             {
-                CreativeId =randomCreative?.CreativeId,
+                CreativeId = randomCreative?.CreativeId,
                 Creative = new PlaylistDto.PlaylistCreative()
                 {
                     Type = randomCreative?.Creative?.Type ?? CreativeType.Image.ToString()

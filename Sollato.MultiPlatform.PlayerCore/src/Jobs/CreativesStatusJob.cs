@@ -29,7 +29,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
 
             if (failedMediaFiles != null && failedMediaFiles.Any()) {
 
-                var failedKeys = string.Join(",", failedMediaFiles.Select(x => x.CreativeId).ToList());
+                var failedKeys = string.Join(",", failedMediaFiles.Select(x => x.CreativeId));
                 // Logged at error level with the ElastAlert tag so that repeated failures can be
                 // picked up by alerting.
                 _logger.LogError($"ElastAlert: Retrying to download {failedMediaFiles.Count} failed media files: " + failedKeys);

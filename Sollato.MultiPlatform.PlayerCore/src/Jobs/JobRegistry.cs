@@ -28,8 +28,7 @@ namespace Sollato.MultiPlatform.PlayerCore.Jobs
         {
             // A missing or non-numeric setting falls back to a 60 second heartbeat.
             var heartbeatIntervalSeconds = appSettingsManager.GetSettings("recurringHeartbeatJobIntervalInSeconds");
-            var recurringHeartbeatJobIntervalInSeconds = 60;
-            if (!int.TryParse(heartbeatIntervalSeconds, out recurringHeartbeatJobIntervalInSeconds))
+            if (!int.TryParse(heartbeatIntervalSeconds, out var recurringHeartbeatJobIntervalInSeconds))
                 recurringHeartbeatJobIntervalInSeconds = 60;
             // The heartbeat runs once at startup, then on the set interval.
             Schedule(new PlayerStatusHeartbeatJob(playerEventsInteractor, playerStateStore, sollaToSdkClient, loggerPlayerStatusHeartbeatJob))

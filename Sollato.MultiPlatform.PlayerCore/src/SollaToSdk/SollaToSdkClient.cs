@@ -114,13 +114,11 @@ namespace Sollato.MultiPlatform.PlayerCore.SollaToSdk
         {
             var response = _restClient.Execute(request);
 
-            var playerResponse = new BasePlayerResponse<T>
+            return new BasePlayerResponse<T>
             {
                 StatusCode = response.StatusCode,
                 Data = response.IsSuccessful ? JsonConvert.DeserializeObject<T>(response.Content) : default(T)
             };
-
-            return playerResponse;
         }
     }
 }

@@ -172,7 +172,7 @@ namespace Sollato.MultiPlatform.Services
 
         public String GetStaticFallbackImageFilePath()
         {
-            return $"{this.StaticFallbackStorage}{Path.DirectorySeparatorChar}{"fallback.png"}";
+            return $"{this.StaticFallbackStorage}{Path.DirectorySeparatorChar}fallback.png";
         }
 
         private async Task<String> ReadTextAsync(string filePath)

@@ -53,7 +53,6 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                 {
                     mediaFiles[key].Existing = true;
                     mediaFiles[key].Failed = false;
-                    mediaFiles[key].Existing = true;
                     mediaFiles[key].FilePath =
                         playlistMapIdCreativeValue.Type == "HTML" ?
                             GetIndexHtmlPath(playlistMapIdCreativeValue) :
@@ -139,7 +138,6 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                 {
                     mediaFiles[key].Existing = true;
                     mediaFiles[key].Failed = false;
-                    mediaFiles[key].Existing = true;
                 }
                 else
                 {

@@ -163,8 +163,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                 if (sequence == null)
                 {
                     _logger.LogInformation($@"Static fallback will be played.");
-                    AdDto advertisement = AdDto.SystemFallback(_localFileSystem.GetStaticFallbackImageFilePath());
-                    response.Advertisement = advertisement;
+                    response.Advertisement = AdDto.SystemFallback(_localFileSystem.GetStaticFallbackImageFilePath());
                     return response;
                 }
                 PlaylistItem playlistItem = sequence.Item1;
@@ -178,7 +177,7 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                     EndTime = playlistItem.Time.AddSeconds(playlistItem.Length),
                     Url = mediaFile.FilePath,
                     CreativeId = mediaFile.CreativeId,
-                    Id = mediaFile.CreativeId.ToString(),
+                    Id = mediaFile.CreativeId,
                     CampaignId = playlistItem.CampaignId,
                     GoalId = playlistItem.GoalId,
                     IsFallback = playlistItem.IsFallback,
@@ -203,19 +202,14 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
             }
 
             _logger.LogInformation($@"Static fallback will be played.");
-            AdDto advertisementFallback = AdDto.SystemFallback(_localFileSystem.GetStaticFallbackImageFilePath());
-            response.Advertisement = advertisementFallback;
+            response.Advertisement = AdDto.SystemFallback(_localFileSystem.GetStaticFallbackImageFilePath());
             return response;
 
         }
 
         public bool ContinuePlayback()
         {
-            if (_playerStateStore.GetIsPlayerRegistered())
-            {
-                return true;
-            }
-            return false;
+            return _playerStateStore.GetIsPlayerRegistered();
         }
     }
 }
