@@ -126,18 +126,19 @@ namespace Sollato.MultiPlatform.Droid
 
         
         [Obsolete]
-        void PostSetKioskMode(bool enable) {
+        void PostSetKioskMode(bool enable)
+        {
             if (enable)
+            {
                 // manage to start app in fullscreen mode
                 // only device owner app is allowed to do so
                 // in all other cases a screen pinning dialog will be shown
+                ComponentName componentName = new ComponentName(Xamarin.Forms.Forms.Context.ApplicationContext, Java.Lang.Class.FromType(typeof(AdminReceiver)));
+                var devicePolicyManager = Xamarin.Forms.Forms.Context.GetSystemService(Android.Content.Context.DevicePolicyService).JavaCast<DevicePolicyManager>();
+                if (!devicePolicyManager.IsAdminActive(componentName))
                 {
-                    ComponentName componentName = new ComponentName(Xamarin.Forms.Forms.Context.ApplicationContext, Java.Lang.Class.FromType(typeof(AdminReceiver)));
-                    var devicePolicyManager = Xamarin.Forms.Forms.Context.GetSystemService(Android.Content.Context.DevicePolicyService).JavaCast<DevicePolicyManager>();
-                    if (!devicePolicyManager.IsAdminActive(componentName))
-                    {
-                      ((Activity)Xamarin.Forms.Forms.Context).StopLockTask();
-                    }
+                    ((Activity)Xamarin.Forms.Forms.Context).StopLockTask();
+                }
                 ((Activity)Xamarin.Forms.Forms.Context).StartLockTask();
             }
             else

@@ -8,7 +8,7 @@ namespace Sollato.MultiPlatform.Models.DTOs
         public string Id { get; set; }
         public string Name { get; set; }
         /// <summary>
-        /// Creative Playing Length, on Ther Playlist and in Creative useless
+        /// How long the creative plays in the playlist; it means nothing for the creative alone.
         /// </summary>
         public double Length { get; set; }
     }

@@ -99,18 +99,19 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                 // PrepareMediaFiles throws, so the end event always follows the start.
                 _playerStateStore.RaiseMediaFilesEndDownloadEvent();
             }
-            
-                // set player state store content playlist id to can be able to process the requests document
-                _playerStateStore.SetPlaylistId(playlist.Id);
 
-                // update player state store with playlist
-                _playerStateStore.SetCurrentPlaylistForPlayer(playlist);
 
-                // update the mediafile mapping in cachedPlaylist for playback operation
-                var unusedMediaFiles = _playerStateStore.UpdateMediaFilesInStore(mediaFiles);
+            // set player state store content playlist id to can be able to process the requests document
+            _playerStateStore.SetPlaylistId(playlist.Id);
 
-                // Old files are removed last, after the new map no longer refers to them.
-                _mediaFilesEventManager.RemoveOldMediaFiles(unusedMediaFiles);
+            // update player state store with playlist
+            _playerStateStore.SetCurrentPlaylistForPlayer(playlist);
+
+            // update the mediafile mapping in cachedPlaylist for playback operation
+            var unusedMediaFiles = _playerStateStore.UpdateMediaFilesInStore(mediaFiles);
+
+            // Old files are removed last, after the new map no longer refers to them.
+            _mediaFilesEventManager.RemoveOldMediaFiles(unusedMediaFiles);
         }
 
         public async Task RestartFactory()
