@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -42,6 +43,7 @@ namespace Sollato.MultiPlatform
         private readonly Label _macDuidLabel;
 
         private int htmlCounter = 0;
+        private int _playbackChainTaken;
         private readonly WebView _webView1;
         private readonly WebView _webView2;
         private readonly HtmlWebViewSource _htmlWebViewSource1;
@@ -355,8 +357,8 @@ namespace Sollato.MultiPlatform
 
         /// <summary>
         /// This method starts the playback chain only when nothing is playing yet. If the video
-        /// player reports playing or either web view holds HTML, it returns, so a second start
-        /// event does not launch a parallel chain.
+        /// player reports playing, either web view holds HTML or a start since the last stop has
+        /// taken the chain, it returns, so a second start event does not launch a parallel chain.
         /// </summary>
         private async Task OnPlaybackStartEvent(object sender, EventArgs e)
         {
@@ -374,7 +376,10 @@ namespace Sollato.MultiPlatform
             // Non-empty Html on either source counts as an HTML creative on screen. This relies on
             // the video branch in PlayNextCreative clearing both sources.
             var isHtmlCreativePlaying = !string.IsNullOrEmpty(_htmlWebViewSource1.Html) || !string.IsNullOrEmpty(_htmlWebViewSource2.Html);
-            if (isContentPlaying || isHtmlCreativePlaying)
+            // The chain is taken in the same step as the test, since the video player and the web
+            // views show a start only after an await and a main-thread hop; a start event that
+            // arrives together with this one finds it taken. The stop event gives it back.
+            if (isContentPlaying || isHtmlCreativePlaying || Interlocked.Exchange(ref _playbackChainTaken, 1) == 1)
             {
                 _logger.LogInformation($"Will not continue with flow. isContentPlaying: {isContentPlaying}, isHtmlCreativePlaying: {isHtmlCreativePlaying}");
                 return;
@@ -469,6 +474,7 @@ namespace Sollato.MultiPlatform
         private void OnPlaybackStopEvent(object sender, EventArgs e)
         {
             _logger.LogInformation("Playback stopping");
+            Interlocked.Exchange(ref _playbackChainTaken, 0);
             try
             {
                 ((CreativePlayerViewModel)BindingContext).StopPlayback();

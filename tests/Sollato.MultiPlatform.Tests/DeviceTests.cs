@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using Sollato.MultiPlatform.Droid;
 using Sollato.MultiPlatform.Droid.Receivers;
 using Sollato.MultiPlatform.Models.DTOs;
+using Sollato.MultiPlatform.PlayerCore.BusinessLogic;
 using Sollato.MultiPlatform.PlayerCore.Interfaces;
 using Sollato.MultiPlatform.Services;
 using LibVLCSharp.Forms.Shared;
@@ -100,6 +101,38 @@ namespace Sollato.MultiPlatform.Tests
                         return false;
                     }
                 });
+            }
+            finally
+            {
+                Stop(store);
+            }
+        }
+
+        [Fact]
+        public void Playback_TwoStartRequestsAtOnceOnASavedPlaylist_StartOneChain()
+        {
+            var player = new PlayerHarness();
+            var (activity, page, store) = Launch();
+            try
+            {
+                var image = Creative("img", "IMAGE", "img.png");
+                var playlist = Timed(Playlist("pl-saved", DateTime.Now, image, image, image), 10, 10, 10);
+                File.WriteAllBytes(player.MediaPath("img.png"), Encoding.ASCII.GetBytes("image"));
+                var interactor = new PlayerEventsInteractor(store, Log<PlayerEventsInteractor>(), player.PlaylistEventManager, player.MediaFilesEventManager,
+                    player.Server, player.FileSystem, player.CommandManager, player.SettingsManager);
+                var mediaChanges = 0;
+                // Saved as the download saves it, then started by two requests at once, as the
+                // start and the first heartbeat do.
+                Play(player, store, playlist, () =>
+                {
+                    page.FindByName<VideoView>("creativePlayer").MediaPlayer.MediaChanged += (s, e) => Interlocked.Increment(ref mediaChanges);
+                    player.FileSystem.OverwriteJsonAsync(player.FileSystem.LocalFileStoragePath + "/playlist.json", playlist).GetAwaiter().GetResult();
+                    Task.WaitAll(Task.Run(interactor.ForcePlayerToStartPlayingContentAsync), Task.Run(interactor.ForcePlayerToStartPlayingContentAsync));
+                });
+
+                Until(() => mediaChanges > 0);
+                Thread.Sleep(2000);
+                Assert.Equal(1, mediaChanges);
             }
             finally
             {
@@ -265,9 +298,9 @@ namespace Sollato.MultiPlatform.Tests
 
         /// <summary>
         /// Puts the playlist and its files into the store, as the playback manager does, and starts
-        /// playback.
+        /// playback, by the given start or else by one start event.
         /// </summary>
-        private static void Play(PlayerHarness player, IPlayerStateStore store, PlaylistDto playlist)
+        private static void Play(PlayerHarness player, IPlayerStateStore store, PlaylistDto playlist, Action startPlayback = null)
         {
             Until(() => player.StateStore.GetPlayerContext().IsInitialized);
             // The first play is under way, so the one after it comes first.
@@ -276,7 +309,7 @@ namespace Sollato.MultiPlatform.Tests
             playlist.ItemPropertyPlayTime = lengths.Select((l, i) => start.AddSeconds(lengths.Take(i).Sum())).ToArray();
             store.SetCurrentPlaylistForPlayer(playlist);
             store.UpdateMediaFilesInStore(player.MediaFilesEventManager.LoadMediaFiles(playlist.MapIndexCreativeId, playlist.MapIdCreative));
-            store.RaisePlaybackStartEvent();
+            (startPlayback ?? store.RaisePlaybackStartEvent)();
         }
 
         private static PlaylistDto Timed(PlaylistDto playlist, params double[] lengths)
