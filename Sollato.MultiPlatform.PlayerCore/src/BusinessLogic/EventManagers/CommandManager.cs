@@ -100,7 +100,6 @@ namespace Sollato.MultiPlatform.PlayerCore.BusinessLogic.EventManagers
                 _playerStateStore.RaiseMediaFilesEndDownloadEvent();
             }
 
-
             // set player state store content playlist id to can be able to process the requests document
             _playerStateStore.SetPlaylistId(playlist.Id);
 
